@@ -12,6 +12,7 @@ namespace Tests
 		public TestDb(string connectionString) : base(connectionString) {}
 
 		public DbResults Query(string spName, params object[] values) { return ExecuteQuery(spName, values); }
+		public DbResults QueryIn(string dbName, string spName, params object[] values) { return ExecuteQuery(dbName, spName, values); }
 		public DbResults Change(string spName, params object[] values) { return ExecuteNonQuery(spName, values); }
 		public object Null(int value) { return _null(value); }
 		public object Null(decimal value) { return _null(value); }
