@@ -404,12 +404,12 @@ namespace Galsavel.Data
 				// Rolling back to a nested key undoes only the work after that savepoint. Rolling
 				// back to the outermost key ends the whole transaction.
 				transContext.SqlTransaction.Rollback(transactionKey);
-				_ModifyCounter(TotalOpenTrans, false);
 
 				// On the outermost key the context and its connection are released, and the next
 				// BeginTransaction starts a new one.
 				if (transContext.IsOutermostTransaction(transactionKey))					
 				{
+					_ModifyCounter(TotalOpenTrans, false);
 					_DestroyTransContext();
 				}
 				else				
