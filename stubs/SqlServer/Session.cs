@@ -69,9 +69,9 @@ namespace SqlServerStandIn
 							else if (type == 0x03) _Rpc(r, w);
 							else if (type == 0x0E) _Transaction(r, w);
 						}
-						catch (DbException e)
+						catch (MySqlException e)
 						{
-							_Error(w, e is MySqlException ? ((MySqlException) e).Number : 50000, 16, e.Message, "");
+							_Error(w, e.Number, 16, e.Message, "");
 							_Done(w, 0xFD, 0x0002, 0);
 						}
 					}
@@ -381,9 +381,8 @@ namespace SqlServerStandIn
 			using (MySqlDataReader reader = cmd.ExecuteReader())
 				while (reader.Read())
 				{
-					if (rows == 0)
+					if (rows++ == 0)
 						_Row(w, types, new object[] { "@RETURN_VALUE", 4, 8, null, null, null, null, null, null, null, null, null, null });
-					rows++;
 					if (reader.IsDBNull(1) || reader.GetString(1).Equals("RETURN_VALUE", StringComparison.OrdinalIgnoreCase))
 						continue;
 					string type = reader.GetString(2);
@@ -395,6 +394,7 @@ namespace SqlServerStandIn
 						managedType == 12 ? (length > 4000 ? 0 : (object) length) : null,
 						managedType == 5 ? reader.GetValue(4) : null, managedType == 5 ? reader.GetValue(5) : null,
 						null, null, null, null, null, null, null });
+					rows++;
 				}
 			_Done(w, 0xFF, 0x0011, 0xC1, rows);
 			w.Write((byte) 0x79);
