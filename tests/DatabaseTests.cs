@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Galsavel.Data;
 using Xunit;
 
@@ -78,6 +79,36 @@ namespace Tests
 			DBException error = Assert.Throws<DBException>(() => _db.Change("usp_SlotAdd", Guid.NewGuid(), null, null));
 			Assert.Equal(ExceptionClass.Internal, error.Class);
 			Assert.Equal("localhost.usp_SlotAdd.1", error.Source);
+		}
+
+		[Fact]
+		public void ARowLoadErrorReachesTheCallerAndFreesTheConnection()
+		{
+			Assert.Throws<DBException>(() => _db.Query("usp_SlotIdTwice"));
+			string outer = _db.BeginTransaction();
+			Assert.Throws<DBException>(() => _db.Query("usp_SlotIdTwice"));
+			_Add(Guid.NewGuid(), DateTime.Today);
+			_db.Commit(outer);
+		}
+
+		[Fact]
+		public void FailedTransactionsLeaveNoContextBehind()
+		{
+			long connections = DbUtil.TotalOpenCons.RawValue;
+			TestDb wrongPassword = new TestDb(TestDb.ConnectionString.Replace("Appointments-1", "wrong"));
+			Assert.Throws<DBException>(() => wrongPassword.BeginTransaction());
+			Assert.Equal(connections, DbUtil.TotalOpenCons.RawValue);
+
+			foreach (Action<string> end in new Action<string>[] { _db.Commit, _db.Rollback })
+			{
+				string outer = _db.BeginTransaction();
+				// The connection is lost.
+				((TransContext) Thread.GetData(Thread.GetNamedDataSlot(typeof(TransContext).ToString()))).SqlConnection.Close();
+				Assert.Throws<DBException>(() => end(outer));
+				Assert.Equal(0, _db.CurrentTransactionLevel);
+			}
+			_db.Rollback(_db.BeginTransaction());
+			Assert.Equal(connections, DbUtil.TotalOpenCons.RawValue);
 		}
 	}
 }

@@ -100,7 +100,7 @@ namespace Galsavel.Data
 				for (int i=0; i < sqlDataReader.FieldCount; i++) {
 					// Names are stored uppercased so the name indexer on DataRow, which also
 					// uppercases, matches without regard to case. A repeated column name makes Add
-					// throw, and the catch below then returns a null table.
+					// throw, and the error goes on to the caller.
 					table.ColumnNames.Add(sqlDataReader.GetName(i).ToUpper(), i);
 				}
 				
@@ -122,10 +122,9 @@ namespace Galsavel.Data
 				// Close Reader.
 				sqlDataReader.Close();
 
-			// Error.
-			} catch (Exception ) {
-				// Return Empty Table.
-				return null;
+			// On an error too, so that the connection is free and the parameters are filled.
+			} finally {
+				sqlDataReader.Close();
 			}
 				
 			// Return.

@@ -387,6 +387,15 @@ namespace Galsavel.Data
 			}
 			catch (Exception ex)
 			{
+				// A failed outermost call drops its context, so that the next call starts afresh. A
+				// connection that did not open was never counted.
+				TransContext transContext = _GetMainTransContext();
+				if (transContext != null && transContext.IsOutermostTransaction(transactionKey))
+				{
+					if (transContext.SqlConnection.State != ConnectionState.Open)
+						transContext.SqlConnection = null;
+					_DestroyTransContext();
+				}
 				throw new DBException("DBUtil.BeginTransaction(): " + ex.Message, ExceptionClass.Internal, ex);
 			}
 		}
@@ -426,6 +435,13 @@ namespace Galsavel.Data
 			}
 			catch (Exception ex)
 			{
+				// A failed outermost rollback ends the transaction too: its context is released.
+				TransContext transContext = _GetMainTransContext();
+				if (transContext != null && transContext.IsOutermostTransaction(transactionKey))
+				{
+					_ModifyCounter(TotalOpenTrans, false);
+					_DestroyTransContext();
+				}
 				throw new DBException("DBUtil.Rollback(): " + ex.Message, ExceptionClass.Internal, ex);
 			}
 		}
@@ -460,6 +476,13 @@ namespace Galsavel.Data
 			}
 			catch (Exception ex)
 			{
+				// A failed outermost commit ends the transaction too: its context is released.
+				TransContext transContext = _GetMainTransContext();
+				if (transContext != null && transContext.IsOutermostTransaction(transactionKey))
+				{
+					_ModifyCounter(TotalOpenTrans, false);
+					_DestroyTransContext();
+				}
 				throw new DBException("DBUtil.Commit(): " + ex.Message, ExceptionClass.Internal, ex);
 			}
 		}

@@ -55,9 +55,11 @@ namespace Galsavel.Data
 
 			// Force Reset.
 			SqlConnection  = null;
-			// With both set to null, a later call, such as from the finalizer, neither closes the
-			// connection again nor lowers TotalOpenCons twice.
+			// With both set to null, a later call neither closes the connection again nor lowers
+			// TotalOpenCons twice.
 			SqlTransaction = null;
+			// Once released, the finalizer does not record the duration a second time.
+			GC.SuppressFinalize(this);
 
 		}//
 
