@@ -562,7 +562,7 @@ namespace Galsavel.Data
 					DbResults results = SqlHelper.ExecuteNonQuery(cnt, null, spName, parameterValues);					
 					// Duration is measured in DateTime ticks of 100 ns and paired with the base
 					// counter, so the average is total ticks divided by the number of calls.
-					_ModifyCounter(AvgDurationNonQueryCall, (long)(DateTime.Now.Ticks - start.Ticks));
+					_ModifyCounter(AvgDurationNonQueryCall, DateTime.Now.Ticks - start.Ticks);
 					_ModifyCounter(AvgDurationBaseNonQueryCall, true);
 
 					cnt.Close();
@@ -570,7 +570,7 @@ namespace Galsavel.Data
 					cnt = null;
 					
 					// ReturnValue is counted as the row count for this rate.
-					_ModifyCounter(RateRowCountNonQueryCalls, (long)(results.ReturnValue));
+					_ModifyCounter(RateRowCountNonQueryCalls, results.ReturnValue);
 					return results;
 				}
 				else
@@ -578,10 +578,10 @@ namespace Galsavel.Data
 					DateTime start=DateTime.Now;
 					transContext.SqlConnection.ChangeDatabase(dbName);
 					DbResults results = SqlHelper.ExecuteNonQuery(transContext.SqlConnection, transContext.SqlTransaction, spName, parameterValues);
-					_ModifyCounter(AvgDurationNonQueryCall, (long)(DateTime.Now.Ticks - start.Ticks));
+					_ModifyCounter(AvgDurationNonQueryCall, DateTime.Now.Ticks - start.Ticks);
 					_ModifyCounter(AvgDurationBaseNonQueryCall, true);
 					
-					_ModifyCounter(RateRowCountNonQueryCalls, (long)(results.ReturnValue));
+					_ModifyCounter(RateRowCountNonQueryCalls, results.ReturnValue);
 					return results;
 				}
 			}
@@ -632,7 +632,7 @@ namespace Galsavel.Data
 					DateTime start=DateTime.Now;
 					cnt.ChangeDatabase(dbName);
 					DbResults results = SqlHelper.ExecuteReader(cnt, null, spName, parameterValues);
-					_ModifyCounter(AvgDurationQueryCall, (long)(DateTime.Now.Ticks - start.Ticks));
+					_ModifyCounter(AvgDurationQueryCall, DateTime.Now.Ticks - start.Ticks);
 					_ModifyCounter(AvgDurationBaseQueryCall, true);
 
 					cnt.Close();
@@ -640,7 +640,7 @@ namespace Galsavel.Data
 					cnt = null;
 
 					// The rows in the returned table are counted, or 0 if there is no table.
-					_ModifyCounter(RateRowCountQueryCalls, (long)(results.Table == null?0:results.Table.Rows.Count));
+					_ModifyCounter(RateRowCountQueryCalls, results.Table == null?0:results.Table.Rows.Count);
 					return results;
 				}
 				else
@@ -648,10 +648,10 @@ namespace Galsavel.Data
 					DateTime start=DateTime.Now;
 					transContext.SqlConnection.ChangeDatabase(dbName);
 					DbResults results = SqlHelper.ExecuteReader(transContext.SqlConnection, transContext.SqlTransaction, spName, parameterValues);
-					_ModifyCounter(AvgDurationQueryCall, (long)(DateTime.Now.Ticks - start.Ticks));
+					_ModifyCounter(AvgDurationQueryCall, DateTime.Now.Ticks - start.Ticks);
 					_ModifyCounter(AvgDurationBaseQueryCall, true);
 
-					_ModifyCounter(RateRowCountQueryCalls, (long)(results.Table == null?0:results.Table.Rows.Count));
+					_ModifyCounter(RateRowCountQueryCalls, results.Table == null?0:results.Table.Rows.Count);
 					return results;
 				}
 			}
