@@ -187,8 +187,7 @@ namespace Galsavel.Data
 		/// </summary>
 		private TransContext _GetMainTransContext()
 		{
-			TransContext transContext = (TransContext)Thread.GetData(Thread.GetNamedDataSlot(typeof(TransContext).ToString()));
-			return transContext;			
+			return (TransContext)Thread.GetData(Thread.GetNamedDataSlot(typeof(TransContext).ToString()));
 		}
 
 		/// <summary>
